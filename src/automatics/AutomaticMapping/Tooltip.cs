@@ -1,7 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
 using UI = UnityEngine.UI;
-using ModUtils.UI;
 using System;
 
 namespace Automatics.AutomaticMapping

@@ -1,4 +1,3 @@
-using ModUtils.UI;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -6,7 +5,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
-using ModUtils.Utils;
 using Automatics.Valheim;
 
 namespace Automatics.AutomaticMapping

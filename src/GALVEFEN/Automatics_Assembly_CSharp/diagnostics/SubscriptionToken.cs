@@ -14,6 +14,12 @@ internal sealed class SubscriptionToken<T> : IDisposable where T : Delegate
     private bool _removing;
     private T _handler;
 
+    public SubscriptionToken(System.Action<T> remove, T handler)
+    {
+        _remove = remove;
+        _handler = handler;
+    }
+
     public bool IsDisposed
     {
         get { return _remove == null; }
