@@ -1,5 +1,7 @@
-// Stand-in for Valheim's characters (Character, Humanoid, Player), the network view (ZNetView)
-// and the game version. Player.Awake and Player.Update are what the plug-in's own hooks patch.
+// Stand-in for Valheim's characters (Character, Humanoid, Player), the network view (ZNetView),
+// the message HUD and the game version. Player.Awake and Player.Update are what the plug-in's
+// own hooks patch. Messages shown to the player are kept by MessageHud for the host to read.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -10,6 +12,35 @@ public static class Version
 
 public partial class ZNetView : MonoBehaviour
 {
+    // Whether this machine owns the object; the stand-in world has one machine.
+    public bool m_owner = true;
+
+    public bool IsValid() => !Destroyed;
+
+    public bool IsOwner() => IsValid() && m_owner;
+}
+
+public partial class MessageHud : MonoBehaviour
+{
+    public enum MessageType
+    {
+        TopLeft = 1,
+        Center = 2,
+    }
+
+    public static MessageHud instance;
+
+    public readonly List<string> m_messages = new List<string>();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    {
+        m_messages.Add(Localization.instance.Localize(text));
+    }
 }
 
 public partial class Character : MonoBehaviour
@@ -30,6 +61,14 @@ public partial class Humanoid : Character
 public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
+
+    public bool IsOwner() => m_nview != null && m_nview.IsOwner();
+
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (MessageHud.instance)
+            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Awake()
