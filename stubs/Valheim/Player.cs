@@ -15,7 +15,7 @@ public partial class ZNetView : MonoBehaviour
     // Whether this machine owns the object; the stand-in world has one machine.
     public bool m_owner = true;
 
-    public bool IsValid() => !Destroyed;
+    public bool IsValid() => m_zdo != null;
 
     public bool IsOwner() => IsValid() && m_owner;
 }
