@@ -52,7 +52,7 @@ namespace Automatics.AutomaticMapping
             }
             catch (Exception error)
             {
-                Logger.Error(string.Format("Failed to pin the object in view\n{0}", error));
+                Automatics.Logger.Error(string.Format("Failed to pin the object in view\n{0}", error));
             }
         }
 
