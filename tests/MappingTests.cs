@@ -346,5 +346,69 @@ namespace Automatics.Tests
             Assert.NotNull(world.Pin("$enemy_boar"));
             Assert.True(PinTooltip.Root);
         }
+
+        [Theory]
+        [InlineData("$enemy_boar", true, "Animal")]
+        [InlineData("$piece_deposit_copper", true, "Mineral")]
+        [InlineData("Burial chambers", true, "Dungeon")]
+        [InlineData("$item_tar", true, "")]
+        [InlineData("$item_tar x 3", true, "Flora")]
+        [InlineData("$item_raspberries x 12", true, "Flora")]
+        [InlineData("$item_raspberries x 1", true, "")]
+        [InlineData("$item_raspberries x", true, "")]
+        [InlineData("Home", true, "")]
+        [InlineData("$enemy_boar", false, "")]
+        public void SavedPinsAreClassifiedByTheirName(string name, bool save, string expected)
+        {
+            using var world = new MappingWorld();
+            var pin = world.Map.AddPin(Vector3.zero, Minimap.PinType.Icon3, name, save, false);
+            Assert.Equal(expected, PinCategories.TryClassify(pin, out var category) ? category.ToString() : "");
+        }
+
+        [Fact]
+        public void AFloraPatchSplitsWhenTheBushJoiningItGoes()
+        {
+            using var world = new MappingWorld();
+            world.Bush(new Vector3(10f, 0f, 0f));
+            var middle = world.Bush(new Vector3(10f, 0f, 6f));
+            world.Bush(new Vector3(10f, 0f, 12f));
+            MappingWorld.Scan();
+            Assert.Equal(new Vector3(10f, 0f, 6f), world.Pin("$item_raspberries x 3").m_pos);
+
+            UnityEngine.Object.Destroy(middle.gameObject);
+            MappingWorld.Scan();
+            Assert.Equal(new[] { 0f, 12f }, world.Pins.Where(x => x.m_name == "$item_raspberries").Select(x => x.m_pos.z).OrderBy(x => x));
+            Assert.Null(world.Pin("$item_raspberries x 3"));
+        }
+
+        [Fact]
+        public void TooltipTextTellsWhatIsKnownOfEachObject()
+        {
+            Game.NewScene();
+            string Text(bool merged, params PinTooltipContent.Member[] members)
+            {
+                var snapshot = new PinTooltipContent.Snapshot { Name = "Pin", Distance = 12.4f, HasState = members.Length > 0, MergedFlora = merged };
+                snapshot.Members.AddRange(members);
+                return PinTooltipContent.Format(snapshot, ModUtils.L10N.Translate).Text.Replace("Distance: 12 m", "").TrimStart('\n');
+            }
+            PinTooltipContent.Member Member(PinTooltipContent.ObjectState state, PinTooltipContent.DetailKind kind = PinTooltipContent.DetailKind.None,
+                bool ready = false, double? respawn = null) => new PinTooltipContent.Member { State = state, Kind = kind, Ready = ready, RespawnSeconds = respawn };
+            const PinTooltipContent.ObjectState loaded = PinTooltipContent.ObjectState.Loaded;
+            const PinTooltipContent.DetailKind pickable = PinTooltipContent.DetailKind.Pickable;
+
+            Assert.Equal("", Text(false));
+            Assert.Equal("HP: 3.5 / 5\nLevel: 2\nLast known state", Text(false, new PinTooltipContent.Member
+                { State = PinTooltipContent.ObjectState.Cached, Kind = PinTooltipContent.DetailKind.Creature, Health = 3.5f, MaxHealth = 5f, Level = 2 }));
+            Assert.Equal("Ready to pick", Text(false, Member(loaded, pickable, ready: true)));
+            Assert.Equal("Grows back in 2 min", Text(false, Member(loaded, pickable, respawn: 61)));
+            Assert.Equal("Picked", Text(false, Member(loaded, pickable)));
+            Assert.Equal("Sections left: 3 / 5", Text(false, new PinTooltipContent.Member { State = loaded, Kind = PinTooltipContent.DetailKind.Sections, Remaining = 3, Total = 5 }));
+            Assert.Equal("HP: 20 / 40", Text(false, new PinTooltipContent.Member { State = loaded, Kind = PinTooltipContent.DetailKind.Health, Health = 20f, MaxHealth = 40f }));
+            Assert.Equal("Ready: 1 / 2\nNext grows back in 5 min", Text(true, Member(loaded, pickable, ready: true), Member(loaded, pickable, respawn: 300)));
+            Assert.Equal("Ready (known): 1 / 3\nNext grows back in 2 min\nSome objects are not loaded",
+                Text(true, Member(loaded, pickable, ready: true), Member(PinTooltipContent.ObjectState.Current, pickable, respawn: 90),
+                    Member(PinTooltipContent.ObjectState.Removed, pickable, ready: true), Member(PinTooltipContent.ObjectState.NoData)));
+            Assert.Equal("Not linked to an object", Text(false, Member(PinTooltipContent.ObjectState.NoLink)));
+        }
     }
 }
