@@ -291,6 +291,7 @@ namespace Automatics.Tests
         {
             using var world = new MappingWorld();
             var boar = world.Creature("Boar", new Vector3(10f, 0f, 0f), "$enemy_boar");
+            world.Copper(new Vector3(0f, 0f, -20f));
             var zdo = boar.GetComponent<ZNetView>().GetZDO();
             zdo.Set(ZDOVars.s_maxHealth, 5f);
             zdo.Set(ZDOVars.s_health, 3.5f);
@@ -304,6 +305,10 @@ namespace Automatics.Tests
             string Text(string part) => Utils.FindChild(tooltip, part).GetComponent<TMP_Text>().text;
             Assert.Equal("Boar", Text("Topic"));
             Assert.Equal("Distance: 10 m\nHP: 3.5 / 5\nLevel: 2", Text("Text"));
+            world.Player.transform.position = new Vector3(0f, 0f, -15f);
+            Game.Frames(1);
+            Assert.Equal("Copper deposit", Text("Topic"));
+            Assert.Equal("Distance: 5 m\nSections left: 1 / 1", Text("Text"));
 
             // A pin the player saved over a bush that is not loaded.
             var prefab = new GameObject("RaspberryBush");

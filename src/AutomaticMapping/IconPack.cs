@@ -29,8 +29,8 @@ namespace Automatics.AutomaticMapping
     {
         private sealed class Icon
         {
-            public Target target;
-            public string sprite;
+            public Target target = null;
+            public string sprite = null;
         }
 
         private static readonly int VanillaPinTypeCount = System.Enum.GetValues(typeof(Minimap.PinType)).Length;

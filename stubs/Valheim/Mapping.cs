@@ -103,7 +103,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_overrideName;
 }
 
-public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
+public partial class MineRock : MonoBehaviour, IDestructible
 {
     public string m_name = "";
     public float m_health = 2f;
@@ -112,11 +112,9 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
     private Collider[] m_hitAreas;
 
     private void Start() => m_hitAreas = (m_areaRoot ? m_areaRoot : gameObject).GetComponentsInChildren<Collider>();
-
-    public string GetHoverName() => m_name;
 }
 
-public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
+public partial class MineRock5 : MonoBehaviour, IDestructible
 {
     private class HitArea
     {
@@ -130,8 +128,6 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     private List<HitArea> m_hitAreas;
 
     private void Awake() => m_hitAreas = GetComponentsInChildren<Collider>().Select(x => new HitArea { m_collider = x, m_health = m_health }).ToList();
-
-    public string GetHoverName() => m_name;
 }
 
 public partial class Destructible : MonoBehaviour, IDestructible
@@ -147,11 +143,9 @@ public partial class TreeLog : MonoBehaviour, IDestructible
 {
 }
 
-public partial class TeleportWorld : MonoBehaviour, Hoverable, Interactable
+public partial class TeleportWorld : MonoBehaviour, Interactable
 {
     public string GetText() => GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_tag);
-
-    public string GetHoverName() => "Teleport";
 }
 
 public partial class HoverText : MonoBehaviour, Hoverable

@@ -82,7 +82,6 @@ public partial class Minimap : MonoBehaviour
         public long m_ownerID;
         public bool m_checked;
         public RectTransform m_uiElement;
-        public PinNameData m_NamePinData;
     }
 
     public class SpriteData
