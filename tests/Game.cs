@@ -23,6 +23,9 @@ namespace Automatics.Tests
 
         public static readonly List<string> Log = new List<string>();
 
+        /// <summary>What the plug-in logged while it started.</summary>
+        public static List<string> StartLog { get; private set; }
+
         private static UnityPlugin _plugin;
 
         public static UnityPlugin Plugin
@@ -35,6 +38,7 @@ namespace Automatics.Tests
                     BepInEx.Logging.Logger.Listeners.Add(new Listener());
                     _plugin = Chainloader.LoadPlugin<UnityPlugin>();
                     EngineLoop.RunFrame();
+                    StartLog = new List<string>(Log);
                 }
                 return _plugin;
             }
