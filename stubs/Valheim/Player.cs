@@ -79,6 +79,8 @@ public partial class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        if (IsOwner())
+            UpdatePlacement(TakeInput(), Time.deltaTime);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -109,6 +111,8 @@ public partial class InventoryGui : MonoBehaviour
     {
         m_currentContainer = container;
         m_visible = true;
+        if (Player.m_localPlayer)
+            UpdateCraftingPanel(true);
     }
 
     public void Hide()
