@@ -82,7 +82,7 @@ public partial class Player
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
 
     private PieceTable m_buildPieces;
-    private bool m_noPlacementCost;
+    private bool m_noPlacementCost = false;
 
     public void SetPlaceMode(PieceTable buildPieces) => m_buildPieces = buildPieces;
 

@@ -83,7 +83,7 @@ public partial class InventoryGui
     private RecipeDataPair m_selectedRecipe;
     private Recipe m_craftRecipe;
     private ItemDrop.ItemData m_craftUpgradeItem;
-    private bool m_multiCrafting;
+    private bool m_multiCrafting = false;
     private int m_multiCraftAmount = 1;
     private float m_craftTimer = -1f;
 
