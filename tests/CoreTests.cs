@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -71,6 +72,27 @@ namespace Automatics.Tests
             foreach (var key in Game.Plugin.Config.Keys)
                 Assert.Contains($"[{key.Section}]", text);
             Assert.Contains("supply_range = 10", text);
+        }
+
+        // Each run of the example is a start of the game: the second reads what the first saved.
+        [Fact]
+        public void SecondStartReadsTheSavedSettingsBack()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "automatics-example-" + Guid.NewGuid().ToString("N"));
+            string Start()
+            {
+                var example = Path.Combine(AppContext.BaseDirectory, "Example.dll");
+                using var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{example}\" \"{folder}\"") { RedirectStandardOutput = true });
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+            const string switching = "--- Switching the modules on", enabled = "Module automatic-supply is now Enabled";
+
+            var first = Start();
+            Assert.InRange(first.IndexOf(enabled), first.IndexOf(switching), int.MaxValue);
+            var second = Start();
+            Assert.InRange(second.IndexOf(enabled), 0, second.IndexOf(switching));
         }
 
         [Fact]
