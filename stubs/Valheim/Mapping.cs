@@ -240,13 +240,9 @@ public partial class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
 }
 
-public partial class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem
 {
-    public static ZoneSystem instance;
-
     public float m_waterLevel = 30f;
-
-    private void Awake() => instance = this;
 
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
 
