@@ -32,8 +32,9 @@ internal static class Program
         var plugin = Chainloader.LoadPlugin<UnityPlugin>();
         Frames(2);
 
-        Console.WriteLine("--- The world: a player, a workbench, and a chest 5 m away with 10 wood");
+        Console.WriteLine("--- The world: a player, a workbench, a chest 5 m away with 10 wood, a boar 20 m away");
         var ui = new GameObject("ui", typeof(MessageHud), typeof(InventoryGui), typeof(Hud));
+        new GameObject("game", typeof(ZNet), typeof(ZNetScene), typeof(Minimap));
         var player = new GameObject("player", typeof(ZNetView)).AddComponent<Player>();
         Player.m_localPlayer = player;
         var wood = new GameObject("Wood").AddComponent<ItemDrop>();
@@ -47,9 +48,14 @@ internal static class Program
         var stack = wood.m_itemData.Clone();
         stack.m_stack = 10;
         container.GetInventory().AddItem(stack);
+        var boar = new GameObject("Boar");
+        boar.transform.position = new Vector3(0f, 0f, 20f);
+        boar.AddComponent<ZNetView>();
+        boar.AddComponent<SphereCollider>();
+        boar.AddComponent<Character>().m_name = "$enemy_boar";
 
         Console.WriteLine("--- Switching the modules on through their config entries");
-        foreach (var section in new[] { "automatic_supply", "automatic_storage" })
+        foreach (var section in new[] { "automatic_supply", "automatic_storage", "automatic_mapping" })
             plugin.Config[new ConfigDefinition(section, "module")].BoxedValue = AutomaticsModule.Enabled;
         Frames(2);
 
@@ -60,10 +66,11 @@ internal static class Program
         gui.SetRecipe(0);
         gui.m_craftDuration = 0f;
         gui.OnCraftPressed();
-        Frames(2);
+        Frames(30);
 
         Console.WriteLine("Carried: " + string.Join(", ", player.GetInventory().GetAllItems().Select(x => x.m_shared.m_name + " x" + x.m_stack)));
         Console.WriteLine("In the chest: " + string.Join(", ", container.GetInventory().GetAllItems().Select(x => x.m_shared.m_name + " x" + x.m_stack)));
+        Console.WriteLine("Pins on the map: " + string.Join(", ", HarmonyLib.Traverse.Create(Minimap.instance).Field<System.Collections.Generic.List<Minimap.PinData>>("m_pins").Value.Select(x => $"{x.m_name} at {x.m_pos} ({(x.m_save ? "saved" : "automatic")})")));
         Console.WriteLine("Config file: " + plugin.Config.ConfigFilePath);
     }
 }
