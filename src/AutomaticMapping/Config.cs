@@ -19,6 +19,7 @@ namespace Automatics.AutomaticMapping
         private static ConfigEntry<int> _floraPinMergeRange;
         private static ConfigEntry<StringList> _mapFilterHiddenCategories;
         private static ConfigEntry<Color> _navigationGuideColor;
+        private static ConfigEntry<KeyboardShortcut> _navigationKey;
 
         public static ConfigEntry<AutomaticsModule> ModuleEntry => _module;
 
@@ -31,6 +32,7 @@ namespace Automatics.AutomaticMapping
         public static StringList MapFilterHiddenCategories => _mapFilterHiddenCategories.Value;
         public static ConfigEntry<StringList> MapFilterHiddenCategoriesEntry => _mapFilterHiddenCategories;
         public static Color NavigationGuideColor => _navigationGuideColor.Value;
+        public static KeyboardShortcut NavigationKey => _navigationKey.Value;
 
         public static bool IsMapCategoryHidden(PinCategory category)
         {
@@ -56,6 +58,7 @@ namespace Automatics.AutomaticMapping
             _floraPinMergeRange = configuration.Bind("flora_pin_merge_range", 8, (0, 32));
             _mapFilterHiddenCategories = configuration.Bind("map_filter_hidden_categories", new StringList());
             _navigationGuideColor = configuration.Bind("navigation_guide_color", new Color(1f, 0.6f, 0.2f));
+            _navigationKey = configuration.Bind("navigation_key", new KeyboardShortcut(KeyCode.LeftAlt));
         }
     }
 }

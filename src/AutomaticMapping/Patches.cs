@@ -26,6 +26,14 @@ namespace Automatics.AutomaticMapping
             MapFilter.Update(__instance);
             MapFilter.UpdateInput();
             PinTooltip.Update(__instance);
+            Navigation.Update(__instance);
+        }
+
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(Minimap), "OnMapLeftClick")]
+        private static bool Minimap_OnMapLeftClick_Prefix(Minimap __instance)
+        {
+            return !Module.Running || !Navigation.OnMapClick(__instance);
         }
 
         [HarmonyPostfix]

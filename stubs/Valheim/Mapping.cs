@@ -1,8 +1,8 @@
 // Stand-in for the Valheim objects the map marks and reads: characters' health and level, pieces,
 // locations, pickables, rocks, destructibles, portals, and the world around them (ZNetScene's
 // prefabs and loaded instances, ZNet's time, zones, sectors of ZDOs, ZPackage), the camera, the
-// enemy HUD and the UI helpers a cloned control carries. State lives in each object's ZDO, as in
-// the game.
+// enemy HUD (its creature HUD template built as the game's prefab has it) and the UI helpers a
+// cloned control carries. State lives in each object's ZDO, as in the game.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -305,7 +305,25 @@ public partial class EnemyHud : MonoBehaviour
 
     public static EnemyHud instance => m_instance;
 
-    private void Awake() => m_instance = this;
+    private void Awake()
+    {
+        m_instance = this;
+        GameObject Part(string name, Transform parent, params Type[] components)
+        {
+            var part = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
+            part.transform.SetParent(parent, false);
+            return part;
+        }
+        m_hudRoot = Part("HudRoot", transform);
+        m_baseHud = Part("Hud", m_hudRoot.transform);
+        foreach (var name in new[] { "level_2", "level_3", "Alerted", "Aware" })
+            Part(name, m_baseHud.transform);
+        Part("Name", m_baseHud.transform, typeof(TextMeshProUGUI));
+        var health = Part("Health", m_baseHud.transform).transform;
+        foreach (var name in new[] { "health_fast", "health_slow", "health_fast_friendly" })
+            Part(name, health, typeof(GuiBar));
+        m_baseHud.SetActive(false);
+    }
 }
 
 public partial class Localize : MonoBehaviour

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's Minimap: it holds the map's pins (AddPin, RemovePin, m_pins), gives each
 // pin a marker on the open map (UpdatePins, every frame), switches between the small and the large
-// map (SetMapMode) and builds the large map's UI as the game's prefab has it: the footer's
+// map (SetMapMode), checks the pin under the pointer on a left click on the large map
+// (OnMapLeftClick) and builds the large map's UI as the game's prefab has it: the footer's
 // selected-icon images, the public-position toggle and the pin name input. GuiInputField, ZInput
 // and Utils stand in for the game's input field, input and helpers.
 using System;
@@ -175,6 +176,24 @@ public partial class Minimap : MonoBehaviour
     {
         if (m_mode != MapMode.None)
             UpdatePins();
+        if (m_mode == MapMode.Large && Input.GetMouseButtonDown(0))
+            OnMapLeftClick();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnMapLeftClick()
+    {
+        var pos = ScreenToWorldPoint(ZInput.pointerPosition);
+        PinData closest = null;
+        float closestDistance = m_removeRadius * (m_largeZoom * 2f);
+        foreach (var pin in m_pins)
+        {
+            float distance = Utils.DistanceXZ(pos, pin.m_pos);
+            if (pin.m_uiElement && pin.m_uiElement.gameObject.activeInHierarchy && distance < closestDistance)
+                (closest, closestDistance) = (pin, distance);
+        }
+        if (closest != null)
+            closest.m_checked = !closest.m_checked;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
