@@ -77,8 +77,6 @@ namespace UnityEngine
     public partial class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public partial class MonoBehaviour : Behaviour

@@ -29,8 +29,6 @@ namespace UnityEngine
 
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-
         // The host's part: a key goes down (and stays held until released).
         public static void Press(KeyCode key)
         {
@@ -57,7 +55,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float unscaledDeltaTime => deltaTime;
         public static float unscaledTime => time;
         public static int frameCount { get; internal set; }
     }

@@ -66,14 +66,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetAsLastSibling()
-        {
-            if (_parent == null)
-                return;
-            _parent.Children.Remove(this);
-            _parent.Children.Add(this);
-        }
-
         // A path of child names separated by '/'.
         public Transform Find(string path)
         {

@@ -352,12 +352,4 @@ public partial class InventoryElement
 public partial class Localization
 {
     public static event Action OnLanguageChange;
-
-    public string m_language = "English";
-
-    public void SetLanguage(string language)
-    {
-        m_language = language;
-        OnLanguageChange?.Invoke();
-    }
 }
