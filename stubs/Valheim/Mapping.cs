@@ -352,4 +352,6 @@ public partial class InventoryElement
 public partial class Localization
 {
     public static event Action OnLanguageChange;
+
+    public void SetLanguage(string language) => OnLanguageChange?.Invoke();
 }
