@@ -353,5 +353,11 @@ public partial class Localization
 {
     public static event Action OnLanguageChange;
 
-    public void SetLanguage(string language) => OnLanguageChange?.Invoke();
+    public string m_language = "English";
+
+    public void SetLanguage(string language)
+    {
+        m_language = language;
+        OnLanguageChange?.Invoke();
+    }
 }
