@@ -115,7 +115,7 @@ namespace Automatics.Tests
         private static bool Told(string text) => MessageHud.instance.m_messages.Any(x => x.Contains(text));
 
         [Fact]
-        public void Module_setting_switches_supply_while_the_game_runs()
+        public void ModuleSettingSwitchesSupplyWhileTheGameRuns()
         {
             Chest(3f, (_wood, 5));
             var piece = NewPiece(_wood, 5);
@@ -134,7 +134,7 @@ namespace Automatics.Tests
         }
 
         [Fact]
-        public void Checks_and_lists_count_the_chests_in_range_the_player_may_open()
+        public void ChecksAndListsCountTheChestsInRangeThePlayerMayOpen()
         {
             Chest(3f, (_wood, 5));
             Chest(Game.Setting<int>(Section, "supply_range").Value + 5f, (_wood, 50));
@@ -155,7 +155,7 @@ namespace Automatics.Tests
         }
 
         [Fact]
-        public void Crafting_pulls_exactly_what_is_missing_and_nothing_when_short()
+        public void CraftingPullsExactlyWhatIsMissingAndNothingWhenShort()
         {
             Carried.AddItem(Stack(_wood, 4));
             var near = Chest(2f, (_wood, 3));
@@ -178,7 +178,7 @@ namespace Automatics.Tests
         }
 
         [Fact]
-        public void Building_takes_from_a_chest_and_gives_back_when_placement_fails()
+        public void BuildingTakesFromAChestAndGivesBackWhenPlacementFails()
         {
             var chest = Chest(3f, (_wood, 10));
             _player.SetPlaceMode(new PieceTable { m_pieces = { NewPiece(_wood, 3) } });
@@ -197,7 +197,7 @@ namespace Automatics.Tests
         }
 
         [Fact]
-        public void Stations_take_one_fitting_item_from_a_chest_when_none_is_carried()
+        public void StationsTakeOneFittingItemFromAChestWhenNoneIsCarried()
         {
             Localization.instance.AddWord("inventory_full", "Inventory full");
             ItemDrop coal = Drop("$item_coal"), ore = Drop("$item_copperore"), meat = Drop("$item_meat_raw");
@@ -237,7 +237,7 @@ namespace Automatics.Tests
         }
 
         [Fact]
-        public void A_change_of_the_chests_stock_redraws_the_crafting_panel()
+        public void AChangeOfTheChestsStockRedrawsTheCraftingPanel()
         {
             var chest = Chest(3f);
             OpenCrafting(NewRecipe(_wood, 5));
@@ -252,7 +252,7 @@ namespace Automatics.Tests
         [InlineData(2, 5, 5, 3)]
         [InlineData(2, 1, 2, 1)]
         [InlineData(4, 0, 5, 0)]
-        public void Crafting_tops_up_the_quality_carried_most_that_can_reach_the_amount(int carriedQ2, int chestQ2, int leftQ1, int leftQ2)
+        public void CraftingTopsUpTheQualityCarriedMostThatCanReachTheAmount(int carriedQ2, int chestQ2, int leftQ1, int leftQ2)
         {
             var gem = Drop("$item_gem", maxQuality: 3);
             Carried.AddItem(Stack(gem, 1, 1));
@@ -271,7 +271,7 @@ namespace Automatics.Tests
         [InlineData("one")]
         [InlineData("item")]
         [InlineData("index")]
-        public void A_removal_during_a_borrowing_is_debited_once_however_it_nests(string removal)
+        public void ARemovalDuringABorrowingIsDebitedOnceHoweverItNests(string removal)
         {
             var wood = Drop("$item_wood", maxQuality: 2);
             Carried.AddItem(Stack(wood, 1, 2));
@@ -293,7 +293,7 @@ namespace Automatics.Tests
         }
 
         [Fact]
-        public void SupplyScope_nests_and_restores_the_outer_request()
+        public void SupplyScopeNestsAndRestoresTheOuterRequest()
         {
             var recipe = NewRecipe(_wood, 1);
             var piece = NewPiece(_wood, 1);
