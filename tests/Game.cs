@@ -18,10 +18,17 @@ namespace Automatics.Tests
     {
         private sealed class Listener : ILogListener
         {
-            public void LogEvent(object sender, LogEventArgs eventArgs) => Log.Add(eventArgs.ToString());
+            public void LogEvent(object sender, LogEventArgs eventArgs)
+            {
+                Log.Add(eventArgs.ToString());
+                RunLog.Add(eventArgs.ToString());
+            }
         }
 
         public static readonly List<string> Log = new List<string>();
+
+        /// <summary>Everything logged since the plug-in started, across scenes.</summary>
+        public static readonly List<string> RunLog = new List<string>();
 
         /// <summary>What the plug-in logged while it started.</summary>
         public static List<string> StartLog { get; private set; }

@@ -101,7 +101,10 @@ namespace Automatics.Tests
         [Fact]
         public void LockedSlotsShowTheServerListLockIcon()
         {
+            // The server list wakes while the module is off; switching it on finds the sprite.
+            Game.Switch(Section, false);
             ServerList(_lock);
+            Game.Switch(Section, true);
             _player.m_customData[LocksKey] = "0,1;5,3";
             _playerGrid.UpdateInventory(null, _player, null);
             Assert.True(Shown(_playerGrid, 5, 3));
@@ -123,7 +126,8 @@ namespace Automatics.Tests
             Click(_playerGrid, 0, 0);
             _playerGrid.UpdateInventory(null, _player, null);
 
-            Assert.Single(Game.Log, x => x.Contains("could not find the server browser lock sprite"));
+            // Once in the whole run, however often the sprite is looked for.
+            Assert.Single(Game.RunLog, x => x.Contains("could not find the server browser lock sprite"));
             Assert.Equal("0,0", Locks);
             Assert.Null(Icon(_playerGrid, 0, 0));
         }

@@ -55,6 +55,8 @@ namespace Automatics.AutomaticStorage
             scope.PatchAll(typeof(Patches));
 
             Active = true;
+            // The server list may have woken while the module was off.
+            SlotLocks.CaptureSprite();
         }
 
         public void Disable(ModuleScope scope)
