@@ -157,6 +157,8 @@ namespace Automatics.Tests
         [Fact]
         public void CraftingPullsExactlyWhatIsMissingAndNothingWhenShort()
         {
+            // The no-map key has nothing to do with crafting costs.
+            new GameObject("ZoneSystem", typeof(ZoneSystem)).GetComponent<ZoneSystem>().SetGlobalKey(GlobalKeys.NoMap);
             Carried.AddItem(Stack(_wood, 4));
             var near = Chest(2f, (_wood, 3));
             var far = Chest(5f, (_wood, 5));

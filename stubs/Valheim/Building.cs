@@ -10,6 +10,7 @@ using UnityEngine;
 public enum GlobalKeys
 {
     NoBuildCost,
+    NoCraftCost,
     NoMap,
 }
 

@@ -153,7 +153,9 @@ public partial class InventoryGui
         int amount = m_multiCrafting ? m_multiCraftAmount : 1;
         if (!m_craftRecipe || quality > m_craftRecipe.m_item.m_itemData.m_shared.m_maxQuality)
             return;
-        if (!player.HaveRequirements(m_craftRecipe, false, quality, amount) && !player.NoCostCheat())
+        // The no-cost cheat and a world with the no-craft-cost key make every craft free.
+        bool free = player.NoCostCheat() || ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost);
+        if (!player.HaveRequirements(m_craftRecipe, false, quality, amount) && !free)
         {
             player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return;
@@ -162,7 +164,7 @@ public partial class InventoryGui
         item.m_stack = m_craftRecipe.m_amount * amount;
         item.m_quality = quality;
         player.GetInventory().AddItem(item);
-        if (!player.NoCostCheat())
+        if (!free)
             player.ConsumeResources(m_craftRecipe.m_resources, quality, -1, amount);
         UpdateCraftingPanel();
     }

@@ -282,7 +282,7 @@ namespace Automatics.AutomaticSupply
             var recipe = ___m_craftRecipe;
             if (!recipe || !recipe.m_item || recipe.m_requireOnlyOneIngredient)
                 return;
-            if (player.NoCostCheat() || (ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMap)))
+            if (player.NoCostCheat() || (ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost)))
                 return;
 
             int quality = ___m_craftUpgradeItem == null ? 1 : ___m_craftUpgradeItem.m_quality + 1;
