@@ -150,6 +150,7 @@ namespace Automatics.Tests
         [Fact]
         public void PinningWhatIsAimedAtAddsOrKeepsOnePinPerObject()
         {
+            _ = Game.Plugin;  // the plug-in's folder is known once it is loaded
             string icons = Path.Combine(Automatics.ModLocation, "Icons");
             Directory.CreateDirectory(icons);
             File.WriteAllText(Path.Combine(icons, "IconPack.json"), "[{\"target\": {\"prefabName\": \"Shrine\"}, \"sprite\": \"shrine.png\"}]");
@@ -191,6 +192,17 @@ namespace Automatics.Tests
                 var patch = world.Pin("$item_raspberries x 3");
                 Assert.True(patch.m_save);
                 Assert.Equal(new Vector3(-26f / 3f, 0f, 68f / 3f), patch.m_pos);
+
+                // A saved pin the module does not track gets no automatic twin.
+                world.Player.transform.position = Vector3.zero;
+                MappingWorld.Scan();
+                Assert.Single(world.Pins, x => x.m_name == "$item_raspberries x 3");
+                Game.Switch("automatic_mapping", false);
+                Game.Switch("automatic_mapping", true);
+                MappingWorld.Scan();
+                Assert.Single(world.Pins, x => x.m_name == "$piece_deposit_copper");
+                world.PinAt(copper.transform.position);
+                Assert.Equal("This is already pinned.", world.Messages.Last());
             }
             finally
             {
@@ -240,8 +252,9 @@ namespace Automatics.Tests
         public void TheCategoryFilterHidesAndShowsTheCategorysPins()
         {
             using var world = new MappingWorld();
-            world.Creature("Boar", new Vector3(10f, 0f, 0f), "$enemy_boar");
+            var boar = world.Creature("Boar", new Vector3(10f, 0f, 0f), "$enemy_boar");
             world.Copper(new Vector3(0f, 0f, 10f));
+            world.PinAt(boar.transform.position);
             world.OpenLargeMap();
 
             foreach (var category in Enum.GetValues<PinCategory>())
@@ -251,6 +264,7 @@ namespace Automatics.Tests
             world.Click("Animal");
             Assert.Equal(new[] { "Animal" }, Game.Setting<ModUtils.StringList>("automatic_mapping", "map_filter_hidden_categories").Value);
             Assert.False(MappingWorld.Shown(world.Pin("$enemy_boar")));
+            Assert.False(MappingWorld.Shown(world.Pin("Boar")), "saved by aiming, under its localized name");
             Assert.True(MappingWorld.Shown(world.Pin("$piece_deposit_copper")));
 
             world.Click("Animal");

@@ -113,7 +113,9 @@ namespace Automatics.AutomaticMapping
                 return false;
             }
 
-            if (!PinCategories.TryClassify(pin, out PinCategory category))
+            // Classified as the tooltip does: a pin saved by aiming carries the localized name.
+            if (!PinCategories.TryClassify(pin, out PinCategory category)
+                && (IsAutomaticPin(pin) || !PinCategories.TryClassifyLocalizedName(pin.m_name, out category)))
             {
                 category = PinCategory.None;
             }

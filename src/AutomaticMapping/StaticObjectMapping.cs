@@ -139,7 +139,11 @@ namespace Automatics.AutomaticMapping
                     continue;
                 }
 
-                if (entry.Keys.Any(x => ByKey.TryGetValue(x, out Entry owner) && owner.Pin.m_save))
+                // A saved pin of the object stands for it, also one the module does not track (pinned
+                // by hand, or kept from before the module was switched off): the duplicate test of pinning.
+                if (entry.Keys.Any(x => ByKey.TryGetValue(x, out Entry owner) && owner.Pin.m_save)
+                    || Map.GetClosestPin(entry.Position, 2f, pin => pin.m_save && !Map.IsAutomaticPin(pin)
+                        && Localization.instance.Localize(pin.m_name) == Localization.instance.Localize(entry.Name), true) != null)
                 {
                     continue;
                 }
