@@ -149,6 +149,26 @@ namespace Automatics.Tests
             Assert.Null(Navigation.TargetPin);
         }
 
+        // The rock of a saved pin loads after the pin is chosen; the world then goes.
+        [Fact]
+        public void ASavedPinsObjectIsFoundOnceItLoadsAndTheTargetGoesWithItsWorld()
+        {
+            var prefab = new GameObject("rock4_copper");
+            prefab.SetActive(false);
+            prefab.AddComponent<MineRock5>().m_name = "$piece_deposit_copper";
+            _world.Scene.m_prefabs.Add(prefab);
+            Click(_world.Map.AddPin(new Vector3(0f, 0f, 50f), Minimap.PinType.Icon2, "$piece_deposit_copper", true, false));
+            Game.Frames(2);
+            _world.Copper(new Vector3(1.4f, 0f, 50f));
+            Game.Frames(2);
+            Assert.True(Navigation.Overlay.Root.activeSelf);
+
+            using var next = new MappingWorld();
+            Game.Frames(2);
+            Assert.Null(Navigation.TargetPin);
+            Assert.False(NavigationGuide.Root && NavigationGuide.Root.activeSelf);
+        }
+
         // Indoors the trail keeps the player's height; outdoors it follows the terrain, but over
         // the sea when the terrain lies below it.
         [Theory]

@@ -56,6 +56,12 @@ namespace Automatics.AutomaticMapping
         /// </summary>
         internal static void Update(Minimap map)
         {
+            // A target not on this map went with the world it belonged to.
+            if (TargetPin != null && !Map.Pins.Contains(TargetPin))
+            {
+                OnRemovePin(TargetPin);
+            }
+
             Player player = Player.m_localPlayer;
             if (TargetPin == null || !player || map.m_mode == Minimap.MapMode.Large)
             {
@@ -93,7 +99,12 @@ namespace Automatics.AutomaticMapping
                     : StaticObjectMapping.LoadedLocations.FirstOrDefault(l => l && l.transform.position == x.Position)?.gameObject).FirstOrDefault(x => x);
             }
 
-            _savedObjects ??= PinTooltipContent.ResolveSavedObjects(pin);
+            // The objects around a far pin are not loaded yet when it is chosen: look again until one is.
+            if (_savedObjects == null || !_savedObjects.Ids.Any(x => scene.FindInstance(x)))
+            {
+                _savedObjects = PinTooltipContent.ResolveSavedObjects(pin);
+            }
+
             return _savedObjects.Ids.Select(scene.FindInstance).FirstOrDefault(x => x);
         }
 
