@@ -100,12 +100,14 @@ namespace Automatics.AutomaticMapping
             }
 
             // The objects around a far pin are not loaded yet when it is chosen: look again until one is.
-            if (_savedObjects == null || !_savedObjects.Ids.Any(x => scene.FindInstance(x)))
+            GameObject found = _savedObjects?.Ids.Select(scene.FindInstance).FirstOrDefault(x => x);
+            if (!found)
             {
                 _savedObjects = PinTooltipContent.ResolveSavedObjects(pin);
+                found = _savedObjects.Ids.Select(scene.FindInstance).FirstOrDefault(x => x);
             }
 
-            return _savedObjects.Ids.Select(scene.FindInstance).FirstOrDefault(x => x);
+            return found;
         }
 
         private static void Hide()
