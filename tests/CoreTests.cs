@@ -130,6 +130,18 @@ namespace Automatics.Tests
             retried.Switch(false);
             stuck.Switch(false);
             Assert.Equal(ModuleState.Disabled, ModuleRegistry.GetState("test-stuck"));
+
+            // A recovery that defers once after the deferral limit faulted the module gets its own count.
+            int recoveries = 0;
+            var machine = new ModuleTransitionMachine("test-machine", () => TransitionOutcome.Deferred, () => TransitionOutcome.Succeeded,
+                () => ++recoveries == 1 ? TransitionOutcome.Deferred : TransitionOutcome.Succeeded, 1);
+            machine.Request(true);
+            machine.Pump(1);
+            machine.Pump(2);
+            machine.Request(false);
+            machine.Pump(3);
+            machine.Pump(4);
+            Assert.Equal(ModuleState.Disabled, machine.State);
         }
 
         [Fact]

@@ -53,6 +53,7 @@ namespace Automatics.AutomaticMapping
                 if (icon.target == null || !File.Exists(image) || !texture.LoadImage(File.ReadAllBytes(image)))
                 {
                     Automatics.Logger.Warning($"Icon pack: {icon.sprite} is not an image");
+                    Object.Destroy(texture);
                     continue;
                 }
 

@@ -234,6 +234,7 @@ internal sealed class ModuleTransitionMachine
     private void Fault(int servedVersion, string reason)
     {
         State = ModuleState.Faulted;
+        Deferrals = 0;
         LastFault = _pendingError == null ? reason : reason + "\n" + _pendingError;
         CompleteRequest(servedVersion);
     }
