@@ -45,10 +45,10 @@ namespace Automatics.AutomaticMapping
 
             configuration.ChangeSection(Section, 4096);
 
-            _module = configuration.Bind("module", AutomaticsModule.Disabled, (AcceptableValueBase)null, x =>
+            _module = configuration.Bind("module", AutomaticsModule.Disabled, null, x =>
             {
-                x.DispName = @L10N.Translate("@config_common_disable_module_runtime_name");
-                x.Description = @L10N.Translate("@config_common_disable_module_runtime_description");
+                x.DispName = L10N.Translate("@config_common_disable_module_runtime_name");
+                x.Description = L10N.Translate("@config_common_disable_module_runtime_description");
             });
             _enableMapEnhancements = configuration.Bind("enable_map_enhancements", true);
             _pinObjectKey = configuration.Bind("pin_object_key", new KeyboardShortcut(KeyCode.P, KeyCode.LeftControl));

@@ -24,10 +24,10 @@ namespace Automatics.AutomaticStorage
 
             configuration.ChangeSection(Section, 4096);
 
-            _module = configuration.Bind("module", AutomaticsModule.Disabled, (AcceptableValueBase)null, x =>
+            _module = configuration.Bind("module", AutomaticsModule.Disabled, null, x =>
             {
-                x.DispName = @L10N.Translate("@config_common_disable_module_runtime_name");
-                x.Description = @L10N.Translate("@config_common_disable_module_runtime_description");
+                x.DispName = L10N.Translate("@config_common_disable_module_runtime_name");
+                x.Description = L10N.Translate("@config_common_disable_module_runtime_description");
             });
             _slotLockKey = configuration.Bind("slot_lock_key", new KeyboardShortcut(KeyCode.LeftAlt));
         }

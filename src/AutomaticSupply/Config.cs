@@ -24,10 +24,10 @@ internal static class Config
 
         configuration.ChangeSection(Section, 4096);
 
-        _module = configuration.Bind("module", AutomaticsModule.Disabled, (AcceptableValueBase)null, x =>
+        _module = configuration.Bind("module", AutomaticsModule.Disabled, null, x =>
         {
-            x.DispName = @L10N.Translate("@config_common_disable_module_runtime_name");
-            x.Description = @L10N.Translate("@config_common_disable_module_runtime_description");
+            x.DispName = L10N.Translate("@config_common_disable_module_runtime_name");
+            x.Description = L10N.Translate("@config_common_disable_module_runtime_description");
         });
         _supplyRange = configuration.Bind("supply_range", 10, (1, 64));
     }
