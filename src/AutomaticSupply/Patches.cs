@@ -9,7 +9,7 @@ namespace Automatics.AutomaticSupply
     [HarmonyPatch]
     internal static class Patches
     {
-        private static readonly FieldInfo SelectedRecipeField  =
+        private static readonly FieldInfo SelectedRecipeField =
             AccessTools.Field(typeof(InventoryGui), "m_selectedRecipe");
         private static PropertyInfo _selectedRecipeProperty;
 
@@ -539,7 +539,7 @@ namespace Automatics.AutomaticSupply
             out SupplyAction __state)
         {
             __state = null;
-            if (!Module.Running | hold || !IsLocalPlayer(user))
+            if (!Module.Running || hold || !IsLocalPlayer(user))
                 return;
             if (!__instance.m_canRefill || __instance.m_infiniteFuel || !__instance.m_fuelItem)
                 return;
