@@ -44,7 +44,7 @@ namespace Automatics.AutomaticMapping {
       transform.Find("Alerted").gameObject.SetActive(false);
       transform.Find("Aware").gameObject.SetActive(false);
 
-      _nameText = ((Component)transform.Find("Name")).GetComponent(NameType);
+      _nameText = transform.Find("Name").GetComponent(NameType);
       _healthFast = transform.Find("Health/health_fast").GetComponent<GuiBar>();
       _healthSlow = transform.Find("Health/health_slow").GetComponent<GuiBar>();
       _healthFast.gameObject.SetActive(true);
