@@ -99,18 +99,14 @@ namespace Automatics.AutomaticMapping
                 return patchPin;
             }
 
-            Vector3 addPosition = aimed.Position;
-            string addName = aimed.Name;
-            Minimap.PinType addType = aimed.Type;
-
-            Minimap.PinData duplicate = Map.GetClosestPin(addPosition, 2f, pin => pin.m_save && !Map.IsAutomaticPin(pin) && Localization.instance.Localize(pin.m_name) == addName, true);
+            Minimap.PinData duplicate = Map.GetClosestPin(aimed.Position, 2f, pin => pin.m_save && !Map.IsAutomaticPin(pin) && Localization.instance.Localize(pin.m_name) == aimed.Name, true);
             if (duplicate != null)
             {
                 Message(player, "@message_automatic_mapping_pin_duplicate");
                 return null;
             }
 
-            Minimap.PinData pinData = Minimap.instance.AddPin(addPosition, addType, addName, save: true, isChecked: false);
+            Minimap.PinData pinData = Minimap.instance.AddPin(aimed.Position, aimed.Type, aimed.Name, save: true, isChecked: false);
             Message(player, "@message_automatic_mapping_pin_added");
             return pinData;
         }
