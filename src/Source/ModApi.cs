@@ -285,8 +285,8 @@ namespace Automatics {
 
         return TransitionOutcome.Deferred;
       } catch (Exception e) {
-      LogError("Failed to enable " + entry.Name + ": " + Describe(e));
-      scope.RecordFailure("Enable() threw: " + Describe(e));
+        LogError("Failed to enable " + entry.Name + ": " + Describe(e));
+        scope.RecordFailure("Enable() threw: " + Describe(e));
         scope.Dispose();
         ForceInactive(entry, scope);
 
@@ -307,8 +307,8 @@ namespace Automatics {
       try {
         entry.Module.Disable(scope);
       } catch (Exception e) {
-      LogError("Failed to disable " + entry.Name + ": " + Describe(e));
-      scope.RecordFailure("Disable() threw: " + Describe(e));
+        LogError("Failed to disable " + entry.Name + ": " + Describe(e));
+        scope.RecordFailure("Disable() threw: " + Describe(e));
       }
       scope.Dispose();
 
@@ -336,8 +336,8 @@ namespace Automatics {
       try {
         entry.Module.Disable(scope);
       } catch (Exception e) {
-      failure = "Disable() threw during recovery: " + Describe(e);
-      LogError("Failed to disable " + entry.Name + " during recovery: " + Describe(e));
+        failure = "Disable() threw during recovery: " + Describe(e);
+        LogError("Failed to disable " + entry.Name + " during recovery: " + Describe(e));
       }
 
       // Failures recorded by earlier attempts may no longer apply, so only this attempt's
