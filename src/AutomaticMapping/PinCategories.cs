@@ -4,16 +4,14 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Automatics.Valheim;
 
-using MappingObject = Automatics.Valheim.ValheimObject;
-
 namespace Automatics.AutomaticMapping
 {
     internal static class PinCategories
     {
-        private static readonly MappingObject[] Registries = {
-            MappingObject.Animal, MappingObject.Monster, MappingObject.Flora, MappingObject.Mineral,
-            MappingObject.Spawner, MappingObject.Dungeon, MappingObject.Spot, MappingObject.Vehicle,
-            MappingObject.Other
+        private static readonly ValheimObject[] Registries = {
+            ValheimObject.Animal, ValheimObject.Monster, ValheimObject.Flora, ValheimObject.Mineral,
+            ValheimObject.Spawner, ValheimObject.Dungeon, ValheimObject.Spot, ValheimObject.Vehicle,
+            ValheimObject.Other
         };
 
         private static readonly PinCategory[] RegistryCategories = {
